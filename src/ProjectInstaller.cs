@@ -62,12 +62,12 @@ namespace MonitorRefreshRateService
             // delete log file
             System.Diagnostics.EventLog.Delete("RefreshRateService_log");
             // File.Delete throws if the folder is missing, which File.Exists guards against.
-            if (File.Exists("C:\\Users\\Public\\Roaming\\BRIVERIA\\ELVAVEL GameVisual\\OD_Result.txt"))
-                File.Delete("C:\\Users\\Public\\Roaming\\BRIVERIA\\ELVAVEL GameVisual\\OD_Result.txt");
-            if (File.Exists("C:\\Users\\Public\\Roaming\\BRIVERIA\\ELVAVEL GameVisual\\HWID_Result.txt"))
-                File.Delete("C:\\Users\\Public\\Roaming\\BRIVERIA\\ELVAVEL GameVisual\\HWID_Result.txt");
-            if (File.Exists("C:\\Users\\Public\\Roaming\\BRIVERIA\\ELVAVEL GameVisual\\Icon.txt"))
-                File.Delete("C:\\Users\\Public\\Roaming\\BRIVERIA\\ELVAVEL GameVisual\\Icon.txt");
+            if (File.Exists("C:\\Users\\Public\\Roaming\\BRIVERIA\\ROG GameVisual\\OD_Result.txt"))
+                File.Delete("C:\\Users\\Public\\Roaming\\BRIVERIA\\ROG GameVisual\\OD_Result.txt");
+            if (File.Exists("C:\\Users\\Public\\Roaming\\BRIVERIA\\ROG GameVisual\\HWID_Result.txt"))
+                File.Delete("C:\\Users\\Public\\Roaming\\BRIVERIA\\ROG GameVisual\\HWID_Result.txt");
+            if (File.Exists("C:\\Users\\Public\\Roaming\\BRIVERIA\\ROG GameVisual\\Icon.txt"))
+                File.Delete("C:\\Users\\Public\\Roaming\\BRIVERIA\\ROG GameVisual\\Icon.txt");
         }
 
         protected override void Dispose(bool disposing)
