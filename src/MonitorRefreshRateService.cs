@@ -141,13 +141,16 @@ namespace MonitorRefreshRateService
 
             string OD_Result = null;
             IntPtr HadleProc = IntPtr.Zero;
-            // OnStart blocks here, polling every 3 seconds, until a user session token exists. The
-            // display query and the icon notifier below are started as that user.
+            // OnStart blocks here, polling every 3 seconds, until a user session token exists, and
+            // asks the service control manager for more time on each pass, so that the start does
+            // not time out before a user logs on. The display query and the icon notifier below
+            // are started as that user.
             while (!ProcessExtensions.GetSessionUserToken(ref HadleProc))//wait user session
             {
 
                 eventLog1.WriteEntry("------------------In OnStart, wait for device reboot-----------------------");
                 eventLog1.WriteEntry("wait for device reboot");
+                RequestAdditionalTime(5000);
                 Thread.Sleep(3000); // wait for user session
                 if (ProcessExtensions.GetSessionUserToken(ref HadleProc))
                 {
@@ -166,7 +169,7 @@ namespace MonitorRefreshRateService
             if (!File.Exists(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\OD_Result.txt"))
             {
                 eventLog1.WriteEntry("C:\\Users\\Public\\Roaming\\BRIVERIA\\ROG GameVisual\\OD_Result.txt not exist, create it and set default value 1.");
-                File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\OD_Result.txt", "1");
+                WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\OD_Result.txt", "1");
             }
 
             eventLog1.WriteEntry("C:\\Users\\Public\\Roaming\\BRIVERIA\\ROG GameVisual\\OD_Result.txt is already exist, ready to initial the OD status.");
@@ -174,10 +177,9 @@ namespace MonitorRefreshRateService
             if (detectEDID_DLL != "fail")
             {
                 // The helper prints the panel ID as a decimal number, which Int64.Parse requires;
-                // other text throws here. The hex form has no leading zeros, so 2818 becomes
-                // "B02". DisplayInfoUpdate builds IDs as 8 hex digits and matching is plain string
-                // equality, so an ID matches only when its top digit is not zero.
-                string hex_detectEDID = Convert.ToString(Int64.Parse(detectEDID_DLL), 16);
+                // other text throws here. The hex form is padded to 8 digits, so 2818 becomes
+                // "00000B02", as DisplayInfoUpdate builds the IDs that it is matched against.
+                string hex_detectEDID = Convert.ToString(Int64.Parse(detectEDID_DLL), 16).PadLeft(8, '0');
                 detectEDID = hex_detectEDID.ToUpper();
                 eventLog1.WriteEntry("-------------------- detectEDID = " + detectEDID + " --------------------");
             }
@@ -228,17 +230,17 @@ namespace MonitorRefreshRateService
             {
                 fsWatcher.Changed -= new FileSystemEventHandler(fsWatcher_Changed);
                 eventLog1.WriteEntry("detectEDID fail ,BIOS not return EDID ");
-                File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "0");
+                WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "0");
             }
             else if (isODPanel == "YES")
             {
                 eventLog1.WriteEntry("OD Panel ,detectEDID = " + detectEDID);
-                File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "1");
+                WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "1");
             }
             else if (isODPanel == "NO")
             {
                 eventLog1.WriteEntry("Not OD Panel ,detectEDID = " + detectEDID);
-                File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "0");
+                WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "0");
             }
 
             //Get Display Infomation
@@ -266,7 +268,7 @@ namespace MonitorRefreshRateService
                 {
                     OD_Icon = "1";
                     eventLog1.WriteEntry("ArmouryCrate Icon On (1)");
-                    System.IO.File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt", OD_Icon);
+                    WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt", OD_Icon);
                     try
                     {
                         SendIconMessage();
@@ -280,7 +282,7 @@ namespace MonitorRefreshRateService
                 {
                     OD_Icon = "0";
                     eventLog1.WriteEntry("ArmouryCrate Icon Off (0)");
-                    System.IO.File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt", OD_Icon);
+                    WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt", OD_Icon);
                     try
                     {
                         SendIconMessage();
@@ -445,7 +447,7 @@ namespace MonitorRefreshRateService
                 {
                     OD_status = "0";
                     fsWatcher.Changed -= new FileSystemEventHandler(fsWatcher_Changed);
-                    File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "0");
+                    WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "0");
                     eventLog1.WriteEntry("isODPanel fail ,BIOS not return isODPanel ");
                 }
             }
@@ -518,7 +520,7 @@ namespace MonitorRefreshRateService
                         eventLog1.WriteEntry("!Power_Online() SetOD(0)");
                         eventLog1.WriteEntry("ArmouryCrate Icon Off (0)");
                         OD_Icon = "0";
-                        System.IO.File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt", OD_Icon);
+                        WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt", OD_Icon);
                         try
                         {
                             SendIconMessage();
@@ -648,16 +650,17 @@ namespace MonitorRefreshRateService
                 }
 
                 Power_RunHandler = true;
-                // Recreates the monitor and reattaches the Changed handler whenever
-                // registryMonitor is null. This also covers a monitor that OnError stopped; no
-                // other code restarts one.
-                if (registryMonitor == null)
+                // Recreates the monitor and reattaches the Changed handler, once, whenever
+                // registryMonitor is null on an OD panel; OnStart gives them to no other panel.
+                // This also covers a monitor that OnError stopped; no other code restarts one.
+                if (registryMonitor == null && isODPanel == "YES")
                 {
                     eventLog1.WriteEntry("Resume OnRegChanged and fsWatcher_Changed");
                     registryMonitor = new RegistryMonitor(MonitorKey_Result);
                     registryMonitor.RegChanged += new EventHandler(OnRegChanged);
                     registryMonitor.Error += new ErrorEventHandler(OnError);
                     registryMonitor.Start();
+                    fsWatcher.Changed -= new FileSystemEventHandler(fsWatcher_Changed);
                     fsWatcher.Changed += new FileSystemEventHandler(fsWatcher_Changed);
                 }
                 eventLog1.WriteEntry("Power_event end, Receive New Power_event");
@@ -677,16 +680,16 @@ namespace MonitorRefreshRateService
             if (isODPanel == "YES")
             {
                 eventLog1.WriteEntry("OD Panel ,detectEDID = " + detectEDID);
-                File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "1");
+                WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "1");
             }
             else if (isODPanel == "NO")
             {
                 eventLog1.WriteEntry("Not OD Panel ,detectEDID = " + detectEDID);
-                File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "0");
+                WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "0");
             }
             else
             {
-                File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "0");
+                WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "0");
             }
         }
 
@@ -703,8 +706,27 @@ namespace MonitorRefreshRateService
                 // The recreated file holds OD_status, the effective state, which may be "0" where
                 // the user had "1". OD_status is never assigned when panel detection failed, so in
                 // that case the file is written from a null value.
-                File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\OD_Result.txt", OD_status);
+                WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\OD_Result.txt", OD_status);
             }
+        }
+
+        /// <summary>
+        /// Writes a file in the data folder unless the file or the folder is a link. Any user may
+        /// put a link there, and the service would write through it with its own rights.
+        /// </summary>
+        private void WriteDataFile(string path, string contents)
+        {
+            FileAttributes attributes = File.GetAttributes(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual");
+            if (File.Exists(path))
+            {
+                attributes |= File.GetAttributes(path);
+            }
+            if ((attributes & FileAttributes.ReparsePoint) != 0)
+            {
+                eventLog1.WriteEntry(path + " or its folder is a link, not written");
+                return;
+            }
+            File.WriteAllText(path, contents);
         }
 
         // when this file delete, create again
@@ -716,7 +738,7 @@ namespace MonitorRefreshRateService
             if (!File.Exists(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt"))
             {
                 eventLog1.WriteEntry("C:\\Users\\Public\\Roaming\\BRIVERIA\\ROG GameVisual\\Icon.txt not exist, Create it");
-                File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt", OD_Icon);
+                WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt", OD_Icon);
             }
         }
 
@@ -971,10 +993,10 @@ namespace MonitorRefreshRateService
             // There are seven colon-separated fields per monitor, so 22 fields give 3 monitors and
             // the spare field is ignored. One slot is always held back: with MaxMonitor = 10 at
             // most 9 entries are written. The last slot keeps a null EDID, so every "EDID != null"
-            // scan loop stops before the end of the array. Slots past monitorCount are not
-            // cleared, so values from an earlier call on the same array stay visible to those
-            // loops.
+            // scan loop stops before the end of the array. Slots past monitorCount are cleared,
+            // so no monitor from an earlier call on the same array stays visible to those loops.
             int monitorCount = Math.Min(strArray.Length / 7, ScreenInfo.Length - 1);
+            Array.Clear(ScreenInfo, monitorCount, ScreenInfo.Length - monitorCount);
 
             for (int monitorCounter = 0; monitorCounter < monitorCount; monitorCounter++)
             {
@@ -1005,11 +1027,14 @@ namespace MonitorRefreshRateService
                     if (DisplayInfoReg_ind_Check != null)
                     {
                         string refreshRateValue = DisplayInfoReg_ind_Check.GetValue("DefaultSettings.VRefresh").ToString();
+                        DisplayInfoReg_ind_Check.Close();
                         ScreenInfo[monitorCounter].RefreshRate = Int32.Parse(refreshRateValue);
                     }
                     else
                     {
-                        string refreshRateValue = Registry.LocalMachine.OpenSubKey(DisplayInfoReg_ind_RS5).GetValue("DefaultSettings.VRefresh").ToString();
+                        RegistryKey DisplayInfoReg_ind_RS5_Check = Registry.LocalMachine.OpenSubKey(DisplayInfoReg_ind_RS5);
+                        string refreshRateValue = DisplayInfoReg_ind_RS5_Check.GetValue("DefaultSettings.VRefresh").ToString();
+                        DisplayInfoReg_ind_RS5_Check.Close();
                         ScreenInfo[monitorCounter].RefreshRate = Int32.Parse(refreshRateValue);
                     }
 
@@ -1033,6 +1058,7 @@ namespace MonitorRefreshRateService
                     if (edidKey != null)
                     {
                         edid = edidKey.GetValue("EDID") as byte[];
+                        edidKey.Close();
                     }
                 }
                 catch (Exception)
@@ -1257,6 +1283,7 @@ namespace MonitorRefreshRateService
                 // wait for retun
                 string processOutput = myProcess.StandardOutput.ReadToEnd();
                 myProcess.WaitForExit();
+                myProcess.Close();
                 eventLog1.WriteEntry("TurnOD_OnOff Output = " + processOutput);
                 // Only this exact output counts as failure. Any other text, including an empty
                 // one, goes back to the caller as the result.
@@ -1310,7 +1337,7 @@ namespace MonitorRefreshRateService
                     if (pre_Icon != OD_Icon)
                     {
                         eventLog1.WriteEntry("ArmouryCrate Icon On (1)");
-                        System.IO.File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt", OD_Icon);
+                        WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt", OD_Icon);
                         try
                         {
                             SendIconMessage();
@@ -1327,7 +1354,7 @@ namespace MonitorRefreshRateService
                     if (pre_Icon != OD_Icon)
                     {
                         eventLog1.WriteEntry("ArmouryCrate Icon Off (0)");
-                        System.IO.File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt", OD_Icon);
+                        WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt", OD_Icon);
                         try
                         {
                             SendIconMessage();
@@ -1346,7 +1373,7 @@ namespace MonitorRefreshRateService
                 if (pre_Icon != OD_Icon)
                 {
                     eventLog1.WriteEntry("ArmouryCrate Icon Off (0)");
-                    System.IO.File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt", OD_Icon);
+                    WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt", OD_Icon);
                     try
                     {
                         SendIconMessage();
@@ -1527,7 +1554,7 @@ namespace MonitorRefreshRateService
                 {
                     OD_status = "0";
                     fsWatcher.Changed -= new FileSystemEventHandler(fsWatcher_Changed);
-                    File.WriteAllText(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "0");
+                    WriteDataFile(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\HWID_Result.txt", "0");
                     eventLog1.WriteEntry("OnSessionChange ： isODPanel fail ,BIOS not return isODPanel ");
                 }
             }

@@ -39,6 +39,7 @@ namespace MonitorRefreshRateService
             ServiceController1.ServiceName = serviceInstaller1.ServiceName;
             // Automatic start only takes effect at the next boot, so the service is started here.
             ServiceController1.Start();
+            ServiceController1.Close();
         }
 
         private void ServiceInstaller1_unInstall(object sender, InstallEventArgs e)

@@ -104,9 +104,15 @@ namespace MonitorRefreshRateService.Tests
             Assert.Equal(expected, actual());
         }
 
-        [Fact]
-        public void Start_OnODPanelAt144HzOnAC_TurnsODOnAndNotifiesIcon()
+        [Theory]
+        [InlineData("AF0682ED")]
+        [InlineData("06AF82ED")]
+        public void Start_OnODPanelAt144HzOnAC_TurnsODOnAndNotifiesIcon(string panelID)
         {
+            // EDID bytes 8 to 11 hold the panel ID, each pair low byte first.
+            string displays = Path.Combine(machine, "displays.txt");
+            File.WriteAllText(displays, File.ReadAllText(displays).Replace("06AFED82", panelID.Substring(2, 2) + panelID.Substring(0, 2) + "ED82"));
+            File.WriteAllText(Path.Combine(machine, "panel", "id"), Convert.ToInt64(panelID, 16).ToString());
             Start();
 
             Assert.Equal("1", Read(Data("OD_Result.txt")));
@@ -195,6 +201,11 @@ namespace MonitorRefreshRateService.Tests
                 File.WriteAllText(Path.Combine(machine, "panel", "od_panel"), "NO");
             }
             Start();
+            Type("ac online");
+            WaitFor(!noPanelDevice, () => Log().Contains("Power_event end"));
+            WriteSetting("1");
+            WriteSetting("1");
+            Thread.Sleep(3000);
 
             Assert.Equal("0", Read(Data("HWID_Result.txt")));
             Assert.False(File.Exists(Path.Combine(machine, "panel", "od")));
