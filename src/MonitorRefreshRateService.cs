@@ -69,7 +69,6 @@ namespace MonitorRefreshRateService
             this.CanHandlePowerEvent = true;
             //鎖屏與解鎖
             this.CanHandleSessionChangeEvent = true;
-            this.CanHandleSessionChangeEvent = true;
 
             eventLog1 = new EventLog();
             // Creating an event source needs administrative rights. The existence check keeps
@@ -552,7 +551,7 @@ namespace MonitorRefreshRateService
 
                         if (OD_status == "1")
                         {
-                            bool flag = false; ;
+                            bool flag = false;
                             if (!DisplayInfoUpdate(ref ScreenInfo))
                             {
                                 eventLog1.WriteEntry("DisplayInfoUpdate error ");
