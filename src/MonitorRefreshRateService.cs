@@ -139,19 +139,19 @@ namespace MonitorRefreshRateService
             eventLog1.WriteEntry("In OnStart, (OD On/Off normal spec)Initial DisplayInfo");
 
             string OD_Result = null;
-            IntPtr HadleProc = IntPtr.Zero;
+            IntPtr hUserToken = IntPtr.Zero;
             // OnStart blocks here, polling every 3 seconds, until a user session token exists, and
             // asks the service control manager for more time on each pass, so that the start does
             // not time out before a user logs on. The display query and the icon notifier below
             // are started as that user.
-            while (!ProcessExtensions.GetSessionUserToken(ref HadleProc))//wait user session
+            while (!ProcessExtensions.GetSessionUserToken(ref hUserToken))//wait user session
             {
 
                 eventLog1.WriteEntry("------------------In OnStart, wait for device reboot-----------------------");
                 eventLog1.WriteEntry("wait for device reboot");
                 RequestAdditionalTime(5000);
                 Thread.Sleep(3000); // wait for user session
-                if (ProcessExtensions.GetSessionUserToken(ref HadleProc))
+                if (ProcessExtensions.GetSessionUserToken(ref hUserToken))
                 {
                     break;
                 }
@@ -958,8 +958,8 @@ namespace MonitorRefreshRateService
         public bool DisplayInfoUpdate(ref ScreenInformation[] ScreenInfo)
         {
             bool flag = false;
-            string UpperLevelPath = Application.StartupPath;
-            UpperLevelPath += @"\GetMonitorInfo.exe";
+            string helperPath = Application.StartupPath;
+            helperPath += @"\GetMonitorInfo.exe";
             // Waits, with no time limit, for any GetMonitorInfo.exe still running, so only one
             // instance runs at a time.
             foreach (Process p in Process.GetProcessesByName("GetMonitorInfo"))
@@ -968,7 +968,7 @@ namespace MonitorRefreshRateService
                 p.WaitForExit();
             }
 
-            flag = ProcessExtensions.StartProcessAsCurrentUser(UpperLevelPath, null, null, false);
+            flag = ProcessExtensions.StartProcessAsCurrentUser(helperPath, null, null, false);
             if (!flag)
             {
                 eventLog1.WriteEntry("Error, can't excute GetMonitorInfo.exe");
@@ -1252,8 +1252,8 @@ namespace MonitorRefreshRateService
         {
             try
             {
-                string UpperLevelPath = Application.StartupPath;
-                UpperLevelPath += @"\TurnOD_OnOff.exe";
+                string helperPath = Application.StartupPath;
+                helperPath += @"\TurnOD_OnOff.exe";
                 // Waits for any earlier TurnOD_OnOff.exe to exit, so two mode changes never run at
                 // once.
                 foreach (Process p in Process.GetProcessesByName("TurnOD_OnOff"))
@@ -1266,7 +1266,7 @@ namespace MonitorRefreshRateService
                 {
                     StartInfo =
                     {
-                        FileName = UpperLevelPath,
+                        FileName = helperPath,
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
                         RedirectStandardInput = true,
@@ -1391,10 +1391,10 @@ namespace MonitorRefreshRateService
         public void SendIconMessage()
         {
             bool flag = false;
-            string UpperLevelPath = Application.StartupPath;
-            UpperLevelPath += @"\NotifyArmouryCrate.exe";
+            string helperPath = Application.StartupPath;
+            helperPath += @"\NotifyArmouryCrate.exe";
 
-            flag = ProcessExtensions.StartProcessAsCurrentUser(UpperLevelPath, null, null, false);
+            flag = ProcessExtensions.StartProcessAsCurrentUser(helperPath, null, null, false);
             if (!flag)
             {
                 eventLog1.WriteEntry("Error, can't excute NotifyArmouryCrate.exe");
