@@ -674,8 +674,7 @@ namespace MonitorRefreshRateService
         /// </summary>
         private void fsWatcher_HWID_Result_Deleted(object sender, FileSystemEventArgs e)
         {
-            string triggeringPath = e.FullPath;
-            eventLog1.WriteEntry(triggeringPath + " is Deleted");
+            eventLog1.WriteEntry(e.FullPath + " is Deleted");
             if (isODPanel == "YES")
             {
                 eventLog1.WriteEntry("OD Panel ,detectEDID = " + detectEDID);
@@ -695,8 +694,7 @@ namespace MonitorRefreshRateService
         // when this file delete, create again
         void fsWatcher_Deleted(object sender, FileSystemEventArgs e)
         {
-            string triggeringPath = e.FullPath;
-            eventLog1.WriteEntry(triggeringPath + " is Deleted");
+            eventLog1.WriteEntry(e.FullPath + " is Deleted");
 
             if (!File.Exists(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\OD_Result.txt"))
             {
@@ -731,8 +729,7 @@ namespace MonitorRefreshRateService
         // when this file delete, create again
         void fsWatcher_Icon_Deleted(object sender, FileSystemEventArgs e)
         {
-            string triggeringPath = e.FullPath;
-            eventLog1.WriteEntry(triggeringPath + " is Deleted");
+            eventLog1.WriteEntry(e.FullPath + " is Deleted");
 
             if (!File.Exists(@"C:\Users\Public\Roaming\BRIVERIA\ROG GameVisual\Icon.txt"))
             {
@@ -756,8 +753,7 @@ namespace MonitorRefreshRateService
             {
                 string OD_Result = null;
 
-                string triggeringPath = e.FullPath;
-                eventLog1.WriteEntry(triggeringPath + " is changed");
+                eventLog1.WriteEntry(e.FullPath + " is changed");
 
                 // OD_status is the effective state, not a copy of the file. OnStart and the other
                 // handlers set it to "0" at 60 Hz or on battery even while the file says "1". A
@@ -1308,8 +1304,7 @@ namespace MonitorRefreshRateService
         {
 
             bool Power_state = false;
-            string status = null;
-            status = SystemInformation.PowerStatus.PowerLineStatus.ToString();
+            string status = SystemInformation.PowerStatus.PowerLineStatus.ToString();
             eventLog1.WriteEntry(" Power_State = " + status);
             // Only "Online" counts as AC power; Offline and Unknown are both treated as battery.
             // Every call writes an event log entry, and several handlers call this more than once
