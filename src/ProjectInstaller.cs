@@ -27,7 +27,7 @@ namespace MonitorRefreshRateService
             // These handlers are attached after InitializeComponent because serviceInstaller1 is
             // null until it has run.
             serviceInstaller1.AfterInstall += this.ServiceInstaller1_AfterInstall;
-            serviceInstaller1.AfterUninstall += this.ServiceInstaller1_unInstall;
+            serviceInstaller1.AfterUninstall += this.ServiceInstaller1_AfterUninstall;
         }
 
         private void ServiceInstaller1_AfterInstall(object sender, InstallEventArgs e)
@@ -35,14 +35,14 @@ namespace MonitorRefreshRateService
             String buildVersionStr = "1.0.17";
             Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\BRIVERIA\\RefreshRateService", "DisplayVersion", buildVersionStr);
             //安装以后　启动
-            ServiceController ServiceController1 = new ServiceController();
-            ServiceController1.ServiceName = serviceInstaller1.ServiceName;
+            ServiceController serviceController = new ServiceController();
+            serviceController.ServiceName = serviceInstaller1.ServiceName;
             // Automatic start only takes effect at the next boot, so the service is started here.
-            ServiceController1.Start();
-            ServiceController1.Close();
+            serviceController.Start();
+            serviceController.Close();
         }
 
-        private void ServiceInstaller1_unInstall(object sender, InstallEventArgs e)
+        private void ServiceInstaller1_AfterUninstall(object sender, InstallEventArgs e)
         {
             ServiceController serviceController = new ServiceController();
             serviceController.ServiceName = serviceInstaller1.ServiceName;
@@ -53,11 +53,11 @@ namespace MonitorRefreshRateService
             serviceController.Close();
 
             // delete registry
-            using (RegistryKey tempKey1 = Registry.LocalMachine.OpenSubKey("SOFTWARE\\BRIVERIA\\RefreshRateService", true))
+            using (RegistryKey serviceKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\BRIVERIA\\RefreshRateService", true))
             {
                 // DeleteSubKeyTree throws when the key is absent, so the key is opened first as a
                 // check.
-                if (tempKey1 != null)
+                if (serviceKey != null)
                     Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\BRIVERIA\\RefreshRateService");
             }
             // delete log file
